@@ -552,7 +552,7 @@ namespace MOCommunicator
                 {
                     // Iterates the source collection directly; the Bind above only confirms it is
                     // loaded.
-                    foreach (Attachment att in sourceAppointment.Attachments)
+                    foreach (var att in sourceAppointment.Attachments)
                     {
                         try
                         {
