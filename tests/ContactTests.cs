@@ -87,7 +87,9 @@ namespace MOCommunicator.Tests
 
             Contact stored = Contacts.GetContactItemsList(ref error, User).Single();
             Assert.Equal(id, stored.Id);
-            Assert.NotEqual("old", stored.changeKey);
+            Assert.Null(contact.Id);
+            Assert.Null(contact.ODataEtag);
+            Assert.Null(contact.changeKey);
             Assert.Null(stored.mobilePhone);
             Assert.Null(stored.businessPhones);
             Assert.Null(stored.primaryEmailAddress);
