@@ -148,7 +148,8 @@ namespace Microsoft.Exchange.WebServices.Data
                 var results = new FindFoldersResults();
                 foreach (var child in children.Skip(view.Offset).Take(view.PageSize))
                     results.Folders.Add(new Folder(this) { DisplayName = child.DisplayName, FolderClass = child.FolderClass, Id = new FolderId(child.Id) });
-                Page(children.Count, view.Offset, results.Folders.Count, (more, next) => { results.MoreAvailable = more; results.NextPageOffset = next; });
+                results.MoreAvailable = view.Offset + results.Folders.Count < children.Count;
+                results.NextPageOffset = results.MoreAvailable ? view.Offset + results.Folders.Count : null;
                 return results;
             }
         }
@@ -165,15 +166,10 @@ namespace Microsoft.Exchange.WebServices.Data
                 var results = new FindItemsResults<Item>();
                 foreach (var record in items.Skip(view.Offset).Take(view.PageSize))
                     results.Items.Add(Appointment.FromRecord(this, record, view.PropertySet));
-                Page(items.Count, view.Offset, results.Items.Count, (more, next) => { results.MoreAvailable = more; results.NextPageOffset = next; });
+                results.MoreAvailable = view.Offset + results.Items.Count < items.Count;
+                results.NextPageOffset = results.MoreAvailable ? view.Offset + results.Items.Count : null;
                 return results;
             }
-        }
-
-        private static void Page(int total, int offset, int count, Action<bool, int?> set)
-        {
-            bool more = offset + count < total;
-            set(more, more ? offset + count : (int?)null);
         }
     }
 
