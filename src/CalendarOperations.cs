@@ -449,6 +449,8 @@ namespace MOCommunicator
                     if (reminderMinutes > 0)
                         newAppointment.ReminderMinutesBeforeStart = reminderMinutes;
                 }
+                else
+                    newAppointment.IsReminderSet = false;
 
                 // ---------------------------
                 // FreeBusy
@@ -581,10 +583,17 @@ namespace MOCommunicator
                             }
                             else if (att is ItemAttachment itemAtt)
                             {
-                                // Item attachments are loaded but never added to the new
-                                // appointment.
+                                // Item attachments are loaded with their MIME content and added
+                                // to the new appointment as attached messages.
                                 if (!string.IsNullOrEmpty(itemAtt.Id))
-                                    itemAtt.Load();
+                                    itemAtt.Load(ItemSchema.MimeContent);
+
+                                if (itemAtt.Item?.MimeContent != null)
+                                {
+                                    var newItemAtt = newAppointment.Attachments.AddItemAttachment<EmailMessage>();
+                                    newItemAtt.Name = itemAtt.Name;
+                                    newItemAtt.Item.MimeContent = itemAtt.Item.MimeContent;
+                                }
                             }
                         }
                         catch (Exception exAtt)

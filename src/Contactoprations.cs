@@ -81,6 +81,7 @@ namespace MOCommunicator
                     // backoff.
                     RestResponse response = RetryHelper.ExecuteWithRetry(() =>
                     {
+                        lamdaError = string.Empty;
                         string accessToken = m_objTokenHandler.GetToken(ref lamdaError);
 
                         if (!string.IsNullOrEmpty(lamdaError))
@@ -97,7 +98,7 @@ namespace MOCommunicator
 
                         // A new RestClient is built from the full URL on each attempt, because the
                         // nextLink is absolute and already carries the paging query.
-                        var client = new RestClient(url);
+                        using var client = new RestClient(url);
                         var request = new RestRequest();
                         request.AddHeader("Authorization", "Bearer " + accessToken);
                         return client.ExecuteGet(request);
@@ -198,6 +199,7 @@ namespace MOCommunicator
 
                     RestResponse response = RetryHelper.ExecuteWithRetry(() =>
                     {
+                        lamdaError = string.Empty;
                         var accessToken = m_objTokenHandler.GetToken(ref lamdaError);
 
                         if (!string.IsNullOrEmpty(lamdaError))
@@ -210,7 +212,7 @@ namespace MOCommunicator
                             };
                         }
 
-                        var client = new RestClient(url);
+                        using var client = new RestClient(url);
                         var request = new RestRequest();
                         request.AddHeader("Authorization", "Bearer " + accessToken);
                         return client.ExecuteGet(request);
@@ -309,6 +311,7 @@ namespace MOCommunicator
 
                     RestResponse response = RetryHelper.ExecuteWithRetry(() =>
                     {
+                        lamdaError = string.Empty;
                         var accessToken = m_objTokenHandler.GetToken(ref lamdaError);
 
                         if (!string.IsNullOrEmpty(lamdaError))
@@ -321,7 +324,7 @@ namespace MOCommunicator
                             };
                         }
 
-                        var client = new RestClient(url);
+                        using var client = new RestClient(url);
                         var request = new RestRequest();
                         request.AddHeader("Authorization", "Bearer " + accessToken);
                         return client.ExecuteGet(request);
@@ -505,7 +508,7 @@ namespace MOCommunicator
 
                 // BaseUrl is the beta endpoint, so uploads and reads from GetContactItemsList use
                 // the same API version.
-                var client = new RestClient(BaseUrl);
+                using var client = new RestClient(BaseUrl);
 
                 // A blank folderId posts to the mailbox's default contacts folder.
                 string url = string.IsNullOrWhiteSpace(folderId)
@@ -521,6 +524,7 @@ namespace MOCommunicator
                 // retry.
                 RestResponse response = RetryHelper.ExecuteWithRetry(() =>
                 {
+                    lamdaError = string.Empty;
                     var accessToken = m_objTokenHandler.GetToken(ref lamdaError);
 
                     if (!string.IsNullOrEmpty(lamdaError))
@@ -667,7 +671,7 @@ namespace MOCommunicator
                 m_objLogger?.WriteLog(
                     $"[INFO] CreateContactFolder userId={userId}, displayName={displayName}, parentFolderId={parentFolderId}");
 
-                var client = new RestClient(BaseUrl);
+                using var client = new RestClient(BaseUrl);
 
                 string url = string.IsNullOrEmpty(parentFolderId)
                     ? $"users/{userId}/contactFolders"
@@ -682,6 +686,7 @@ namespace MOCommunicator
                     var request = new RestRequest(url, Method.Post);
                     request.AddHeader("Content-Type", "application/json");
 
+                    lamderror = string.Empty;
                     var accessToken = m_objTokenHandler.GetToken(ref lamderror);
 
                     if (!string.IsNullOrEmpty(lamderror))

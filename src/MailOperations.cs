@@ -247,15 +247,6 @@ namespace MOCommunicator
             {
                 try
                 {
-                    // The empty-bytes check runs before the embedded-message check. An embedded
-                    // message whose BinaryData is empty is therefore skipped, even when ObjectData
-                    // is present.
-                    if (att.BinaryData == null || att.BinaryData.Length == 0)
-                    {
-                        m_objLogger?.WriteLog($"[WARN] Skipping attachment with null/empty bytes. Name={att.LongFileName}");
-                        continue;
-                    }
-
                     // Attached messages are re-saved as EML from their object data instead of
                     // copying BinaryData, so the uploaded file is a readable .eml.
                     if (att.ObjectData != null &&
@@ -277,6 +268,14 @@ namespace MOCommunicator
                             name = fileName,
                             contentBytes = Convert.ToBase64String(ms.ToArray())
                         });
+                        continue;
+                    }
+
+                    // The empty-bytes check runs after the embedded-message check, so an embedded
+                    // message whose data lives only in ObjectData is still kept.
+                    if (att.BinaryData == null || att.BinaryData.Length == 0)
+                    {
+                        m_objLogger?.WriteLog($"[WARN] Skipping attachment with null/empty bytes. Name={att.LongFileName}");
                         continue;
                     }
 
@@ -322,8 +321,6 @@ namespace MOCommunicator
             {
                 // Times are formatted to whole seconds with a Z suffix, so they must already be in
                 // UTC when formatted.
-                string currentUtcTime = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ");
-
                 // A missing delivery time becomes the current time, so every message gets a
                 // sentDateTime.
                 string sentDateUtc = (mapi.DeliveryTime != DateTime.MinValue
@@ -360,7 +357,7 @@ namespace MOCommunicator
                     ["singleValueExtendedProperties"] = new[]
                 {
                     new { id = "Integer 0x0E07", value = "4" },
-                    new { id = "SystemTime 0x0039", value = currentUtcTime },
+                    new { id = "SystemTime 0x0039", value = sentDateUtc },
                     new { id = "SystemTime 0x0E06", value = sentDateUtc }
                 }
                 };
@@ -441,16 +438,16 @@ namespace MOCommunicator
                 // The client is built once outside the retry lambda. Each attempt builds its own
                 // request and fetches a token again, so a retry after a long wait uses a current
                 // token.
-                var client = new RestClient(endpoint);
+                using var client = new RestClient(endpoint);
                 string lamdaError = string.Empty;
 
                 var response = RetryHelper.ExecuteWithRetry(() =>
                 {
                     var request = new RestRequest("", Method.Post);
 
-                    // lamdaError is captured by the lambda and never reset between attempts. Once
-                    // a token call has failed, every later attempt returns the synthetic 401 as
-                    // well.
+                    // lamdaError is reset on each attempt, so a token call that failed once does
+                    // not fail every later attempt as well.
+                    lamdaError = string.Empty;
                     string token = m_objTokenHandler.GetToken(ref lamdaError);
                     if (!string.IsNullOrEmpty(lamdaError))
                     {
@@ -604,7 +601,7 @@ namespace MOCommunicator
 
                 // The four-minute timeout is set for large bodies with base64 attachments. It
                 // applies to each attempt, not to the whole retry run.
-                var client = new RestClient(
+                using var client = new RestClient(
                     new RestClientOptions(endpoint)
                     {
                         Timeout = TimeSpan.FromMinutes(4)
@@ -617,6 +614,7 @@ namespace MOCommunicator
                 var response = RetryHelper.ExecuteWithRetry(() =>
                 {
                     var request = new RestRequest("", RestSharp.Method.Post);
+                    lamdaError = string.Empty;
                     string token = m_objTokenHandler.GetToken(ref lamdaError);
                     if (!string.IsNullOrEmpty(lamdaError))
                     {
@@ -749,10 +747,11 @@ namespace MOCommunicator
 
                 string endpoint = $"https://graph.microsoft.com/v1.0/users/{UserId}/messages/{MessageId}/$value";
 
-                var client = new RestClient(endpoint);
+                using var client = new RestClient(endpoint);
                 string lamdaError = string.Empty;
 
                 var response = RetryHelper.ExecuteWithRetry(()=> { 
+                    lamdaError = string.Empty;
                     string token = m_objTokenHandler.GetToken(ref lamdaError);
                     if (!string.IsNullOrEmpty(lamdaError))
                     {
@@ -881,7 +880,7 @@ namespace MOCommunicator
                             continue;
                         }
 
-                        var client = new RestClient("https://graph.microsoft.com");
+                        using var client = new RestClient("https://graph.microsoft.com");
 
                         var request = new RestRequest(url, Method.Post);
                         request.AddHeader("Authorization", "Bearer " + token);
@@ -939,9 +938,9 @@ namespace MOCommunicator
                     }
                     catch (Exception innerEx)
                     {
-                        // An exception in one attempt is only logged, and the loop goes on. If it
-                        // happens on the last attempt, Error keeps whatever value it had at the
-                        // time.
+                        // An exception in one attempt is logged and kept in Error, and the loop goes
+                        // on.
+                        Error = innerEx.Message;
                         m_objLogger?.WriteLog($"[EXCEPTION] CreateFolder attempt {attempt + 1} failed. Error={innerEx}");
                     }
                 }
@@ -991,6 +990,7 @@ namespace MOCommunicator
 
                     var response = RetryHelper.ExecuteWithRetry(() =>
                     {
+                        lamdaError = string.Empty;
                         string token = m_objTokenHandler.GetToken(ref lamdaError);
                         if (!string.IsNullOrEmpty(lamdaError))
                         {
@@ -1004,7 +1004,7 @@ namespace MOCommunicator
 
                         // Each page URL is absolute, either built above or taken from nextLink, so
                         // a new client is made per request with that URL.
-                        var client = new RestClient(url);
+                        using var client = new RestClient(url);
                         var request = new RestRequest();
                         request.AddHeader("Authorization", $"Bearer {token}");
 
@@ -1084,11 +1084,12 @@ namespace MOCommunicator
                     pageIndex++;
                     m_objLogger?.WriteLog($"[DEBUG] Processing message page {pageIndex}. URL={nextUrl}");
 
-                    var client = new RestClient("https://graph.microsoft.com/v1.0");
+                    using var client = new RestClient("https://graph.microsoft.com/v1.0");
                     string lamdaError = string.Empty;
 
                     var response = RetryHelper.ExecuteWithRetry(() =>
                     {
+                        lamdaError = string.Empty;
                         string token = m_objTokenHandler.GetToken(ref lamdaError);
                         if (!string.IsNullOrEmpty(lamdaError))
                         {
@@ -1222,6 +1223,7 @@ namespace MOCommunicator
 
                     var response = RetryHelper.ExecuteWithRetry(() =>
                     {
+                        lamdaError = string.Empty;
                         string token = m_objTokenHandler.GetToken(ref lamdaError);
                         if (!string.IsNullOrEmpty(lamdaError))
                         {
@@ -1233,7 +1235,7 @@ namespace MOCommunicator
                             };
                         }
 
-                        var client = new RestClient("https://graph.microsoft.com/v1.0");
+                        using var client = new RestClient("https://graph.microsoft.com/v1.0");
                         var request = new RestRequest(nextUrl, Method.Get);
                         request.AddHeader("Authorization", $"Bearer {token}");
                         request.AddHeader("Accept", "application/json");

@@ -90,6 +90,9 @@ namespace MOCommunicator.Tests
             source.Categories.Add("Red");
             source.Categories.Add(" ");
             source.Attachments.AddFileAttachment("brief.txt", Encoding.UTF8.GetBytes("brief"));
+            var note = source.Attachments.AddItemAttachment<EmailMessage>();
+            note.Name = "Note";
+            note.Item.MimeContent = new MimeContent("UTF-8", Encoding.UTF8.GetBytes("Subject: Note\r\n\r\nText\r\n"));
             string sourceId = Calendar.CreateAppointmentInTarget(source, null, User, ref error);
             Appointment bound = Calendar.getEventContent(User, sourceId, ref error);
 
@@ -103,9 +106,13 @@ namespace MOCommunicator.Tests
             Assert.Equal("bob@example.com", copy.RequiredAttendees.Single().Address);
             Assert.Equal("carol@example.com", copy.OptionalAttendees.Single().Address);
             Assert.Equal(new[] { "Red" }, copy.Categories);
-            var attachment = (FileAttachment)copy.Attachments.Single();
+            var attachment = copy.Attachments.OfType<FileAttachment>().Single();
             attachment.Load();
             Assert.Equal("brief", Encoding.UTF8.GetString(attachment.Content));
+            var item = copy.Attachments.OfType<ItemAttachment>().Single();
+            item.Load(ItemSchema.MimeContent);
+            Assert.Equal("Note", item.Name);
+            Assert.StartsWith("Subject: Note", Encoding.UTF8.GetString(item.Item.MimeContent.Content));
             Assert.Equal(copyId, Calendar.GetCalendarEventsItem(target, folder.UniqueId, ref error).Single().Id);
         }
 

@@ -37,7 +37,9 @@ namespace MOCommunicator.Tests
         public void ConvertMapiToGraphMessage_MapsRecipientsBodyAndAttachments()
         {
             string error = string.Empty;
-            GraphMessage message = Mail.ConvertMapiToGraphMessage(Sample(), ref error);
+            MapiMessage mapi = Sample();
+            mapi.Attachments[1].BinaryData = null;
+            GraphMessage message = Mail.ConvertMapiToGraphMessage(mapi, ref error);
 
             Assert.Null(message.ErrorForThisMessage);
             Assert.Equal("alice@example.com", message.from.emailAddress.address);
@@ -77,6 +79,8 @@ namespace MOCommunicator.Tests
         {
             string error = string.Empty;
             string json = Mail.ConvertMapiMsgToJson(Sample(), ref error);
+            var submitTime = System.Text.Json.JsonDocument.Parse(json).RootElement.GetProperty("singleValueExtendedProperties")[1];
+            Assert.Equal("2024-12-02T10:15:00Z", submitTime.GetProperty("value").GetString());
 
             string id = Mail.CreateMail(json, "inbox", User, ref error);
 

@@ -33,6 +33,7 @@ namespace Microsoft.Exchange.WebServices.Data
     public static class ItemSchema
     {
         public static readonly PropertyDefinition Subject = new PropertyDefinition("Subject");
+        public static readonly PropertyDefinition MimeContent = new PropertyDefinition("MimeContent");
     }
 
     public class PropertySet
@@ -72,6 +73,18 @@ namespace Microsoft.Exchange.WebServices.Data
         public override string ToString() => Text;
     }
 
+    public class MimeContent
+    {
+        public string CharacterSet { get; }
+        public byte[] Content { get; }
+
+        public MimeContent(string characterSet, byte[] content)
+        {
+            CharacterSet = characterSet;
+            Content = content;
+        }
+    }
+
     public class Recurrence { }
 
     public class Attendee
@@ -101,16 +114,19 @@ namespace Microsoft.Exchange.WebServices.Data
     public abstract class Attachment
     {
         public string Id { get; internal set; }
-        public string Name { get; internal set; }
+        public string Name { get; set; }
 
         /// <summary>
-        /// Fetches the attachment's content from the store by its id.
+        /// Fetches the attachment's content from the store by its id: a file's bytes, or an
+        /// attached item's MIME content.
         /// </summary>
-        public void Load()
+        public void Load(params PropertyDefinition[] additionalProperties)
         {
             byte[] content = MailboxStore.FindAttachment(Id);
             if (this is FileAttachment file)
                 file.Content = content;
+            else if (this is ItemAttachment item)
+                item.Item = new EmailMessage { MimeContent = new MimeContent("UTF-8", content) };
         }
     }
 
@@ -119,13 +135,29 @@ namespace Microsoft.Exchange.WebServices.Data
         public byte[] Content { get; internal set; }
     }
 
-    public class ItemAttachment : Attachment { }
+    public class ItemAttachment : Attachment
+    {
+        public Item Item { get; internal set; }
+    }
+
+    public class ItemAttachment<TItem> : ItemAttachment where TItem : Item
+    {
+        public new TItem Item => (TItem)base.Item;
+    }
 
     public class AttachmentCollection : List<Attachment>
     {
         public FileAttachment AddFileAttachment(string name, byte[] content)
         {
             var attachment = new FileAttachment { Name = name, Content = content };
+            Add(attachment);
+            return attachment;
+        }
+
+        public ItemAttachment<TItem> AddItemAttachment<TItem>() where TItem : Item, new()
+        {
+            var attachment = new ItemAttachment<TItem>();
+            ((ItemAttachment)attachment).Item = new TItem();
             Add(attachment);
             return attachment;
         }
@@ -180,6 +212,7 @@ namespace Microsoft.Exchange.WebServices.Data
         public ItemId Id { get => (ItemId)m_values.GetValueOrDefault(nameof(Id)); internal set => m_values[nameof(Id)] = value; }
 
         public string Subject { get => Get<string>(); set => Set(value); }
+        public MimeContent MimeContent { get => Get<MimeContent>(); set => Set(value); }
 
         protected T Get<T>([CallerMemberName] string name = null)
         {
@@ -218,13 +251,24 @@ namespace Microsoft.Exchange.WebServices.Data
                     return new StringList(strings);
                 case AttachmentCollection attachments:
                     var copy = new AttachmentCollection();
-                    foreach (var att in attachments.OfType<FileAttachment>())
-                        copy.Add(new FileAttachment { Name = att.Name, Id = storeContents ? MailboxStore.AddAttachment(att.Content ?? Array.Empty<byte>()) : att.Id });
+                    foreach (var att in attachments)
+                    {
+                        byte[] content = (att as FileAttachment)?.Content ?? (att as ItemAttachment)?.Item?.MimeContent?.Content ?? Array.Empty<byte>();
+                        Attachment stored = att is ItemAttachment ? new ItemAttachment() : new FileAttachment();
+                        stored.Name = att.Name;
+                        stored.Id = storeContents ? MailboxStore.AddAttachment(content) : att.Id;
+                        copy.Add(stored);
+                    }
                     return copy;
                 default:
                     return value;
             }
         }
+    }
+
+    public class EmailMessage : Item
+    {
+        public EmailMessage() : base(null, null) { }
     }
 
     public class Appointment : Item
