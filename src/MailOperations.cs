@@ -922,7 +922,7 @@ namespace MOCommunicator
                             // A 429 waits for Retry-After seconds, or 30 s when the header is
                             // missing or is not an integer. This wait comes on top of the growing
                             // wait at the start of the next attempt.
-                            if (response.StatusCode == (HttpStatusCode)429)
+                            if (response.StatusCode == HttpStatusCode.TooManyRequests)
                             {
                                 var retryAfter = response.Headers?
                                     .FirstOrDefault(h => h.Name.Equals("Retry-After", StringComparison.OrdinalIgnoreCase));

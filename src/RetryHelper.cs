@@ -45,7 +45,7 @@ namespace MOCommunicator
 
                     // A throttled answer waits as long as the server asks, when it says.
                     var retryAfter = response?.Headers?.FirstOrDefault(h => string.Equals(h.Name, "Retry-After", StringComparison.OrdinalIgnoreCase));
-                    if (response?.StatusCode == (HttpStatusCode)429 && int.TryParse(retryAfter?.Value?.ToString(), out int seconds))
+                    if (response?.StatusCode == HttpStatusCode.TooManyRequests && int.TryParse(retryAfter?.Value?.ToString(), out int seconds))
                         delayMs = seconds * 1000;
                 }
                 catch (Exception ex)
