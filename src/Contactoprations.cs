@@ -762,19 +762,19 @@ namespace MOCommunicator
 
         public List<MailFolder> GetFolders(ref string error, string userId, string folderId = null)
         {
-            var Resfolders = new List<MailFolder>();
+            var resultFolders = new List<MailFolder>();
             // GetContactFolders always returns a list, so the null check below never triggers.
             // Failures show up only in error, with whatever folders were fetched before them.
             var folders = GetContactFolders(ref error, userId, folderId);
 
             folders.ForEach(f => {
-                Resfolders.Add(new MailFolder() { Id = f.id, DisplayName = f.displayName });
+                resultFolders.Add(new MailFolder() { Id = f.id, DisplayName = f.displayName });
             });
 
             if (folders == null)
                 return null;
 
-            return Resfolders;
+            return resultFolders;
         }
     }
 }

@@ -112,11 +112,11 @@ namespace MOCommunicator
 
                 // HTML is chosen when the body type says so or when any HTML body exists. This
                 // differs from ConvertMapiMsgToJson, which looks only at BodyType.
-                var bodyType = mapi.BodyType == BodyContentType.Html || !string.IsNullOrEmpty(mapi.BodyHtml);
+                var isHtml = mapi.BodyType == BodyContentType.Html || !string.IsNullOrEmpty(mapi.BodyHtml);
                 message.body = new ItemBody
                 {
-                    contentType = bodyType ? "HTML" : "Text",
-                    content = bodyType
+                    contentType = isHtml ? "HTML" : "Text",
+                    content = isHtml
                                 ? mapi.BodyHtml ?? mapi.Body ?? string.Empty
                                 : mapi.Body ?? string.Empty
                 };
@@ -327,9 +327,9 @@ namespace MOCommunicator
                 ? mapi.DeliveryTime.ToUniversalTime()
                 : DateTime.UtcNow).ToString("yyyy-MM-ddTHH:mm:ssZ");
 
-                var bodyType = mapi.BodyType == BodyContentType.Html;
+                var isHtml = mapi.BodyType == BodyContentType.Html;
 
-                string bodyHtml = !bodyType ?
+                string bodyContent = !isHtml ?
                         mapi.Body ?? string.Empty
                     : string.IsNullOrEmpty(mapi.BodyHtml)
                         ? mapi.Body ?? string.Empty
@@ -341,8 +341,8 @@ namespace MOCommunicator
 
                     ["body"] = new
                     {
-                        contentType = bodyType ? "HTML" : "Text",
-                        content = bodyHtml
+                        contentType = isHtml ? "HTML" : "Text",
+                        content = bodyContent
                     },
 
                     ["from"] = CreateEmailAddressDict(mapi.SenderName, mapi.SenderEmailAddress),
@@ -672,7 +672,7 @@ namespace MOCommunicator
         /// </summary>
         public bool UploadMapiMail(MapiMessage mapi, string ParentFolderId, string UserId, ref string Error)
         {
-            bool raw = false;
+            bool uploaded = false;
             try
             {
                 var graphMessage = ConvertMapiToGraphMessage(mapi, ref Error);
@@ -689,9 +689,9 @@ namespace MOCommunicator
                     $"[DEBUG] MapiMessage converted to GraphMessage. userId={UserId}, Subject=" +
                     graphMessage.subject);
 
-                raw = CreateMail(graphMessage, ParentFolderId, UserId, ref Error);
+                uploaded = CreateMail(graphMessage, ParentFolderId, UserId, ref Error);
 
-                if (raw)
+                if (uploaded)
                 {
                     // Error is cleared on success, because RetryHelper may have left text from
                     // attempts that failed before the last one.
@@ -728,10 +728,10 @@ namespace MOCommunicator
 
             // Failure is logged again here, so a failed upload can produce more than one error
             // line.
-            if (!raw)
+            if (!uploaded)
                 m_objLogger?.WriteLog($"[ERROR] UploadMapiMail failed. userId={UserId}, folderId={ParentFolderId}, Error={Error}");
 
-            return raw;
+            return uploaded;
         }
 
         /// <summary>
@@ -1129,13 +1129,13 @@ namespace MOCommunicator
                         return result;
                     }
 
-                    var object1 = Newtonsoft.Json.Linq.JObject.Parse(response.Content);
+                    var pageJson = Newtonsoft.Json.Linq.JObject.Parse(response.Content);
                     int countOnPage = 0;
                     try
                     {
                         // A page with no "value" array throws here and ends the whole listing as a
                         // parse failure.
-                        foreach (var item in object1["value"])
+                        foreach (var item in pageJson["value"])
                         {
                             try
                             {
@@ -1169,7 +1169,7 @@ namespace MOCommunicator
                     }
 
                     // followup next page
-                    nextUrl = object1["@odata.nextLink"]?.ToString();
+                    nextUrl = pageJson["@odata.nextLink"]?.ToString();
 
                     if (!string.IsNullOrEmpty(nextUrl))
                     {
@@ -1261,12 +1261,12 @@ namespace MOCommunicator
                         return result.Data;
                     }
 
-                    var object1 = Newtonsoft.Json.Linq.JObject.Parse(response.Content);
+                    var pageJson = Newtonsoft.Json.Linq.JObject.Parse(response.Content);
                     int countOnPage = 0;
 
                     try
                     {
-                        foreach (var item in object1["value"])
+                        foreach (var item in pageJson["value"])
                         {
                             try
                             {
@@ -1295,7 +1295,7 @@ namespace MOCommunicator
                         return result.Data;
                     }
 
-                    nextUrl = object1["@odata.nextLink"]?.ToString();
+                    nextUrl = pageJson["@odata.nextLink"]?.ToString();
                     if (!string.IsNullOrEmpty(nextUrl))
                     {
                         m_objLogger?.WriteLog("[DEBUG] Moving to next mail page.");
