@@ -580,22 +580,19 @@ namespace MOCommunicator
         /// </summary>
         private string ConvertToJson(Contact contact)
         {
-            string res = "";
             try
             {
                 // Any exception from conversion or pruning is swallowed, and the method returns an
                 // empty string.
                 var json = JObject.FromObject(contact);
 
-                JToken token = json;
+                RemoveEmptyProperties(json);
 
-                RemoveEmptyProperties(token);
-
-                return token.ToString(Formatting.Indented);
+                return json.ToString(Formatting.Indented);
             }
-            catch (Exception ex)
+            catch (Exception)
             { }
-            return res;
+            return string.Empty;
         }
 
         /// <summary>
@@ -753,11 +750,7 @@ namespace MOCommunicator
         {
             // Adapts CreateContactFolder to the destination interface, with the arguments in a
             // different order.
-            var folder = CreateContactFolder(ref error, userId, displayName, parentFolderId);
-            if (folder == null)
-                return null;
-
-            return folder.ToString();
+            return CreateContactFolder(ref error, userId, displayName, parentFolderId);
         }
 
         public List<MailFolder> GetFolders(ref string error, string userId, string folderId = null)

@@ -86,7 +86,7 @@ namespace MOCommunicator
                 // serializer's null handling leaves the field out of the JSON.
                 message.sentDateTime = mapi.ClientSubmitTime != DateTime.MinValue
                     ? mapi.ClientSubmitTime
-                    : (DateTime?)null;
+                    : null;
                 // If there is no delivery time, the received time falls back to the sent time,
                 // which may itself be null. CreateMail(GraphMessage) fills in any null that still
                 // remains.
