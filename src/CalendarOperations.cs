@@ -304,7 +304,7 @@ namespace MOCommunicator
             Appointment appointmentContent = null;
             try
             {
-                // Step 1: Validate parameters
+                // Validate parameters
                 if (string.IsNullOrWhiteSpace(eventId))
                 {
                     m_objLogger?.WriteLog($"getEventContent: eventId is empty for user {UserSmtp}");
@@ -327,7 +327,7 @@ namespace MOCommunicator
                     RequestedBodyType = BodyType.HTML
                 };
 
-                // Step 2: Retry bind in case of transient failures
+                // Retry bind in case of transient failures
                 appointmentContent = RetryHelper.ExecuteWithRetryEWS(() =>
                 {
                     // Binding with first-class properties loads the body, attendees and attachment
