@@ -230,9 +230,9 @@ namespace Microsoft.Exchange.WebServices.Data
         /// <summary>
         /// A copy of the loaded values, with collections copied and file contents put in the store.
         /// </summary>
-        internal Dictionary<string, object> ToRecord(bool storeContents)
+        internal Dictionary<string, object> ToRecord()
         {
-            return m_values.ToDictionary(pair => pair.Key, pair => Copy(pair.Value, storeContents));
+            return m_values.ToDictionary(pair => pair.Key, pair => Copy(pair.Value, true));
         }
 
         internal void Load(Dictionary<string, object> record)
@@ -330,7 +330,7 @@ namespace Microsoft.Exchange.WebServices.Data
         public void Save(FolderId parentFolderId, SendInvitationsMode sendInvitationsMode)
         {
             lock (MailboxStore.Sync)
-                Id = new ItemId(MailboxStore.AddItem(parentFolderId.Resolve(Service), ToRecord(true)));
+                Id = new ItemId(MailboxStore.AddItem(parentFolderId.Resolve(Service), ToRecord()));
         }
     }
 }

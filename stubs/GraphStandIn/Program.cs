@@ -62,6 +62,8 @@ graph.AddEndpointFilter(async (ctx, next) =>
 Mailbox Box(HttpContext ctx) => mailboxes[(string)ctx.Request.RouteValues["user"]];
 
 graph.MapGet("/mailFolders", (HttpContext ctx) => Locked(() => Page(ctx, Children(Box(ctx).MailFolders, Box(ctx).MailRoot))));
+// The user parameter keeps a handler that takes only the context from binding as a bare
+// RequestDelegate, which would drop the result it returns.
 graph.MapPost("/mailFolders", (HttpContext ctx, string user) => AddFolder(ctx, Box(ctx).MailFolders, Box(ctx).MailRoot));
 graph.MapGet("/mailFolders/{id}/childFolders", (HttpContext ctx, string id) =>
     InFolder(ctx, Box(ctx).MailFolders, id, f => Page(ctx, Children(Box(ctx).MailFolders, f))));
